@@ -23,7 +23,7 @@ public static class Clusterer
         {
             // Text, MText and Unsupported entities are dropped entirely and appear in neither
             // clusters nor the structural list.
-            if (e.Type is CadEntityType.Text or CadEntityType.MText or CadEntityType.Unsupported) continue;
+            if (e.Type is CadEntityType.DBText or CadEntityType.MText or CadEntityType.Unsupported) continue;
             if (IsStructural(e)) structural.Add(e); else clustered.Add(e);
         }
 
@@ -77,7 +77,7 @@ public static class Clusterer
 
     public static bool IsStructural(CadEntity e)
     {
-        if (e.Type is not (CadEntityType.LwPolyline or CadEntityType.LineSegment)) return false;
+        if (e.Type is not (CadEntityType.Polyline or CadEntityType.Line)) return false;
         double w = e.Bbox.Width, h = e.Bbox.Height;
         double len = Math.Sqrt(w * w + h * h);
         double maxD = Math.Max(w, h), minD = Math.Min(w, h);

@@ -44,18 +44,18 @@ public static class EntityTransform
         // The bbox is built from the already-transformed points. The with-copy replaces arrays
         // rather than editing them, leaving the source intact.
         var t = e with { Bbox = TransformedBbox(e, points, k, Aff), Points = points };
-        t.Radius = e.Radius is { } r ? r * k : null;
-        t.InsertPoint = e.InsertPoint is { Length: >= 2 } ip
+        t = t with { Radius = e.Radius is { } r ? r * k : null };
+        t = t with { InsertPoint = e.InsertPoint is { Length: >= 2 } ip
             ? new[] { m00 * ip[0] + m01 * ip[1] + tx, m10 * ip[0] + m11 * ip[1] + ty }
-            : e.InsertPoint;
+            : e.InsertPoint };
         // Example: rot = 0 under a 90° rotation (m00=0, m01=-1, m10=1, m11=0) gives atan2(1, 0) =
         // π/2.
-        t.Rotation = e.Rotation is { } rot ? RotatedDirection(rot, m00, m01, m10, m11) : null;
+        t = t with { Rotation = e.Rotation is { } rot ? RotatedDirection(rot, m00, m01, m10, m11) : null };
         // Block scale vector: multiplicative like radius.
-        t.Scale = e.Scale is { } s ? s.Select(v => v * k).ToArray() : null;
-        t.TextHeight = e.TextHeight is { } h ? h * k : null;
+        t = t with { Scale = e.Scale is { } s ? s.Select(v => v * k).ToArray() : null };
+        t = t with { TextHeight = e.TextHeight is { } h ? h * k : null };
         // Without a mirror, the result shares the source's bulge array reference.
-        t.Bulges = mirror && e.Bulges is { } b ? b.Select(v => -v).ToArray() : e.Bulges;
+        t = t with { Bulges = mirror && e.Bulges is { } b ? b.Select(v => -v).ToArray() : e.Bulges };
         return t;
     }
 

@@ -20,6 +20,19 @@ public sealed record FixtureConn(
     double? Diameter,
     string? Kind);
 
+/// <summary>A catalog fixture type: its block name, the raw-geometry fingerprint it is known by, and its connections.</summary>
+public sealed record CatalogEntry(
+    string Name,
+    string? Fingerprint,
+    IReadOnlyList<CatalogConnection> Connections);
+
+/// <summary>A catalog connection point; Offset is in the block's local frame.</summary>
+public sealed record CatalogConnection(
+    double[] Offset,
+    double? Dir,
+    double? Diameter,
+    string? Kind);
+
 /// <summary>
 /// One fixture — the "find_fixture" item. Identity, catalog type, recognized source, and the
 /// connection points the solver routes to. World coordinates throughout.

@@ -351,7 +351,7 @@ public static partial class HygieneAudit
     // ============================================================ T: METİNLER
     private static void CheckTexts(IReadOnlyList<CadEntity> live, Action<string, string, string, string, List<string>> Add)
     {
-        var texts = live.Where(e => e.Type is CadEntityType.Text or CadEntityType.MText).ToList();
+        var texts = live.Where(e => e.Type is CadEntityType.DBText or CadEntityType.MText).ToList();
         var empty = texts.Where(t => string.IsNullOrWhiteSpace(t.TextContent)).Select(t => t.Handle).ToList();
         if (empty.Count > 0)
             Add("T1", "warning", "auto", $"{empty.Count} boş metin nesnesi (içeriksiz TEXT/MTEXT). Silmeyi öner.", empty);
@@ -416,4 +416,19 @@ public static partial class HygieneAudit
 
     // ============================================================ ORTAK
     private static bool IsSystemLayer(string name) => name == "0" || string.Equals(name, "Defpoints", StringComparison.OrdinalIgnoreCase);
+
+    private static readonly Regex LayerNameSeparators = new("[\\s_.\\-]+", RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// İki katman adının aynı katmanı kastettiği normal biçim: küçük harf, Türkçe harfler ASCII'ye katlanmış,
+    /// ayraç dizileri (boşluk, '_', '-', '.') tek boşluk. "Kalın Duvar", "KALIN_DUVAR", "kalin-duvar" → "kalin duvar".
+    /// </summary>
+    private static string NormalizeLayerName(string name)
+    {
+        var folded = name.Trim().ToLowerInvariant().Select(c => c switch
+        {
+            'ç' => 'c', 'ğ' => 'g', 'ı' or 'İ' => 'i', 'ö' => 'o', 'ş' => 's', 'ü' => 'u', _ => c,
+        }).ToArray();
+        return LayerNameSeparators.Replace(new string(folded), " ").Trim();
+    }
 }

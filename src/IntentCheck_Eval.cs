@@ -102,7 +102,7 @@ public static partial class IntentCheck
         if (total == 0)
             return Item(c, true, 0, new[] { 0.0 }, "etiketlenecek nesne yok (denetlenecek bir şey yok)");
         var labels = drawing
-            .Where(e => e.Type is CadEntityType.Text or CadEntityType.MText)
+            .Where(e => e.Type is CadEntityType.DBText or CadEntityType.MText)
             .Where(e => MatchLayer(e, f.AgainstLayer))
             .Where(e => string.IsNullOrEmpty(f.LabelPattern) || ContainsNorm(e.TextContent, f.LabelPattern))
             .Select(e => AnchorGeom(e)).ToList();
@@ -381,10 +381,10 @@ public static partial class IntentCheck
         // value below the label.
         if (tol <= 0)
             return Item(c, false, null, null, "field_filled kriteri 'tol' (değer hücresi mesafesi) ister");
-        var labels = Select(drawing, f).Where(e => e.Type is CadEntityType.Text or CadEntityType.MText).ToList();
+        var labels = Select(drawing, f).Where(e => e.Type is CadEntityType.DBText or CadEntityType.MText).ToList();
         if (labels.Count == 0)
             return Item(c, false, 0, new[] { 1.0 }, $"'{f.TextContains}' alan etiketi bulunamadı");
-        var texts = drawing.Where(e => e.Type is CadEntityType.Text or CadEntityType.MText)
+        var texts = drawing.Where(e => e.Type is CadEntityType.DBText or CadEntityType.MText)
                            .Where(e => !string.IsNullOrWhiteSpace(e.TextContent)).ToList();
         int filled = labels.Count(lbl => HasValueBelow(lbl, texts, f.TextContains, tol));
         bool ok = filled == labels.Count;
@@ -425,14 +425,14 @@ public static partial class IntentCheck
         var f = c.Filter;
         if (string.IsNullOrEmpty(f.TextContains))
             return Item(c, false, null, null, "cell_filled kriteri 'text_contains' (alan etiketi) ister");
-        var labels = Select(drawing, f).Where(e => e.Type is CadEntityType.Text or CadEntityType.MText).ToList();
+        var labels = Select(drawing, f).Where(e => e.Type is CadEntityType.DBText or CadEntityType.MText).ToList();
         if (labels.Count == 0)
             return Item(c, false, 0, new[] { 1.0 }, $"'{f.TextContains}' alan etiketi bulunamadı");
         // Izgara çizgileri: köşegeni 2× etiket yüksekliğinden kısa olan kırıntılar atlanır.
         double th = labels.Select(l => l.TextHeight ?? 0).Where(h => h > 0).DefaultIfEmpty(0).Min();
         var linework = new List<CadEntity>();
         foreach (var e in drawing)
-            if (e.Type is CadEntityType.Line or CadEntityType.LWPolyline
+            if (e.Type is CadEntityType.Line or CadEntityType.Polyline
                 && (string.IsNullOrEmpty(f.AgainstLayer)
                     || string.Equals(e.Layer, f.AgainstLayer, StringComparison.OrdinalIgnoreCase)))
             {
@@ -510,7 +510,7 @@ public static partial class IntentCheck
         var labelCell = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var e in drawing)
         {
-            if (e.Type is not (CadEntityType.Text or CadEntityType.MText)) continue;
+            if (e.Type is not (CadEntityType.DBText or CadEntityType.MText)) continue;
             int ci = BestCell(e, polys, gf);
             // A text belongs to at most one cell; with duplicate handles the last assignment wins
             // in the map.

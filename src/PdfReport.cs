@@ -1,8 +1,8 @@
-using MdPage = MigraDoc.DocumentObjectModel.Unit;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MdPage = MigraDocCore.DocumentObjectModel.Unit;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace CadCore;
 
@@ -41,8 +41,10 @@ public static class PdfReport
     private static bool _fontReady;
     private static readonly object FontLock = new();
 
-    private sealed class DejaVuFontResolver : IFontResolver, IFontResolverMarker
+    private sealed class DejaVuFontResolver : IFontResolver
     {
+        public string DefaultFontName => "DejaVuSans";
+
         /// <summary>
         /// Every family name maps to DejaVu Sans; italic is ignored, so italic text renders upright
         /// regular or bold.
@@ -179,7 +181,7 @@ public static class PdfReport
             p.AddText(" — " + OneLine(r.Message));
         }
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         using var ms = new MemoryStream();
         // Saves the PDF without closing it, so the stream stays readable for ToArray.
@@ -346,7 +348,7 @@ public static class PdfReport
         AppendListSection(section, "Eşlenmemiş kalemler", model.Unmapped);
         AppendListSection(section, "Notlar", model.Notes);
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         using var ms = new MemoryStream();
         renderer.PdfDocument.Save(ms, false);

@@ -5,6 +5,13 @@ using System.Text.RegularExpressions;
 
 namespace CadCore;
 
+/// <summary>An axis-aligned world window, MinX/MinY to MaxX/MaxY.</summary>
+public sealed record RenderBounds(double MinX, double MinY, double MaxX, double MaxY)
+{
+    public double Width => MaxX - MinX;
+    public double Height => MaxY - MinY;
+}
+
 /// <summary>
 /// Span / render-region math for rendering and plotting. Pure functions, no drawing machinery.
 /// </summary>

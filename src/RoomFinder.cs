@@ -37,7 +37,7 @@ public static class RoomFinder
         var env = new Envelope();
         foreach (var e in drawing)
         {
-            if (e.Type is not (CadEntityType.Line or CadEntityType.LwPolyline)) continue;
+            if (e.Type is not (CadEntityType.Line or CadEntityType.Polyline)) continue;
             // The envelope grows before the layer filter, so labels near walls on non-boundary
             // layers still count as inside the drawing and can be reported as outside every face.
             env.ExpandToInclude(e.Bbox); // every wall, to classify labels below
@@ -67,7 +67,7 @@ public static class RoomFinder
         var labelHandles = new HashSet<string>();
         foreach (var e in drawing)
         {
-            if (e.Type is not (CadEntityType.Text or CadEntityType.MText)) continue;
+            if (e.Type is not (CadEntityType.DBText or CadEntityType.MText)) continue;
             if (e.TextContent is not { Length: > 0 }) continue;
             if (nameLayers != null && !nameLayers.Contains(e.Layer)) continue;
             // Text without an insert point falls back to its centre, the same rule the face loop
@@ -112,7 +112,7 @@ public static class RoomFinder
             {
                 // Text is located by its insert point, everything else by its centre.
                 double lx = e.Center.X, ly = e.Center.Y;
-                bool isLabel = e.Type is CadEntityType.Text or CadEntityType.MText;
+                bool isLabel = e.Type is CadEntityType.DBText or CadEntityType.MText;
                 if (isLabel && e.InsertPoint is { Length: >= 2 } at) { lx = at[0]; ly = at[1]; }
                 // The envelope test is a cheap reject before the exact point-in-polygon test.
                 if (lx < b.MinX || lx > b.MaxX || ly < b.MinY || ly > b.MaxY) continue;
@@ -164,7 +164,7 @@ public static class RoomFinder
             double best = double.MaxValue;
             foreach (var f in drawing)
             {
-                if (f.Type is not (CadEntityType.Line or CadEntityType.LwPolyline) || boundary.Contains(f.Layer)) continue;
+                if (f.Type is not (CadEntityType.Line or CadEntityType.Polyline) || boundary.Contains(f.Layer)) continue;
                 // Distance from the point to the entity's bounding box, zero when inside it; it is
                 // compared squared like the naming distance.
                 double dx = Math.Max(0, Math.Max(f.Bbox.MinX - lx, lx - f.Bbox.MaxX));

@@ -237,7 +237,7 @@ public static class SnapPointCalc
     // Insertion point of a block or text, stored as the entity's insert point.
     static double[]? Insertion(CadEntity e)
     {
-        if ((e.Type is CadEntityType.Text or CadEntityType.MText or CadEntityType.BlockReference) && e.InsertPoint is { Length: >= 2 } ip)
+        if ((e.Type is CadEntityType.DBText or CadEntityType.MText or CadEntityType.BlockReference) && e.InsertPoint is { Length: >= 2 } ip)
             return new double[] { ip[0], ip[1] };
         return null;
     }

@@ -65,14 +65,6 @@ public enum CompareOp
     Range
 }
 
-/// <summary>来源种类 / 來源種類。</summary>
-public enum FixtureSource
-{
-    Block,
-    Raw,
-    Unknown
-}
-
 /// <summary>标记图形形状 / 標記圖形形狀。</summary>
 public enum MarkShape { Square, Circle, Cross }
 
