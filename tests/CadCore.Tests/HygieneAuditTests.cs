@@ -30,7 +30,7 @@ public class HygieneAuditTests
         var layers = new List<LayerInfo>
         {
             K.Layer("0"), K.Layer("Defpoints"), K.Layer("GIZLI", off: true), K.Layer("Kalın Duvar"), K.Layer("KALIN_DUVAR"),
-            K.Layer("Kalın Duvar1"), K.Layer("DUVAR"), K.Layer("YAZI"), K.Layer("SEMBOL"), K.Layer("XREF$0$WALL"),
+            K.Layer("Kalın Duvar1"), K.Layer("kalin-duvar"), K.Layer("DİREK"), K.Layer("direk_"), K.Layer("__"), K.Layer("DUVAR"), K.Layer("YAZI"), K.Layer("SEMBOL"), K.Layer("XREF$0$WALL"),
             K.Layer("_AI_PREVIEW_DUVAR"), K.Layer("BLOKLU", usedInBlocks: true), K.Layer("X|DIS"),
         };
         for (int i = 1; i <= 40; i++) layers.Add(K.Layer($"Layer{i}"));                                 // L1, L5, L7
@@ -62,13 +62,14 @@ public class HygieneAuditTests
                              "B2", "B3", "B4", "B5", "F1", "G4", "L5", "L6", "L7", "L8", "P3", "T2", "U1", "U2" },
             r.Findings.Select(f => f.Code));
         Assert.Equal(new HygieneSummary(10, 14, false), r.Summary);
-        Assert.Equal(new[] { "Kalın Duvar ≈ KALIN_DUVAR", "Kalın Duvar1 → Kalın Duvar" }, Finding(r, "L2").Evidence);
+        Assert.Equal(new[] { "Kalın Duvar ≈ KALIN_DUVAR ≈ kalin-duvar", "DİREK ≈ direk_", "Kalın Duvar1 → Kalın Duvar" },
+            Finding(r, "L2").Evidence);
         Assert.Equal(new[] { "XREF (1 katman)" }, Finding(r, "L8").Evidence);
         Assert.DoesNotContain("XREF$0$WALL", Finding(r, "L1").Evidence);
         Assert.Equal(new[] { "Z0" }, Finding(r, "L3").Evidence);
         Assert.Equal(new[] { "DP" }, Finding(r, "L4").Evidence);
         Assert.Equal(new[] { "GIZLI (kapalı, 1 nesne)" }, Finding(r, "L6").Evidence);
-        Assert.Equal(Enumerable.Range(1, 40).Select(i => $"Layer{i}").Concat(["KALIN_DUVAR", "Kalın Duvar1", "XREF$0$WALL"]).OrderBy(x => x),
+        Assert.Equal(Enumerable.Range(1, 40).Select(i => $"Layer{i}").Concat(["KALIN_DUVAR", "Kalın Duvar1", "kalin-duvar", "DİREK", "direk_", "__", "XREF$0$WALL"]).OrderBy(x => x),
             Finding(r, "L5").Evidence.OrderBy(x => x));
         Assert.Equal(new[] { "ESKI" }, Finding(r, "B3").Evidence);
         Assert.Equal(new[] { "*U12" }, Finding(r, "B2").Evidence);
@@ -93,9 +94,9 @@ public class HygieneAuditTests
         Assert.Equal(new[] { "B1", "B2", "B3", "B4", "B5", "G4" }, r.Findings.Select(f => f.Code));
         var full = Audit(new HygieneOptions(["L5"], 3));
         var l5 = Assert.Single(full.Findings);
-        Assert.Equal((3, 43), (l5.Evidence.Length, l5.EvidenceTotal));
+        Assert.Equal((3, 47), (l5.Evidence.Length, l5.EvidenceTotal));
         var dto = HygieneAudit.ToDto(full);
-        Assert.Equal(("ok", "L5", 43, "auto"), (dto.status, dto.findings[0].code, dto.findings[0].evidence_total, dto.findings[0].fixability));
+        Assert.Equal(("ok", "L5", 47, "auto"), (dto.status, dto.findings[0].code, dto.findings[0].evidence_total, dto.findings[0].fixability));
         var clean = HygieneAudit.Run(new[] { K.Line("A", 0, 0, 1, 0, "DUVAR") }, new DrawingTables([K.Layer("DUVAR")], [], ["Continuous"], "mm"));
         Assert.True(clean.Summary.Clean);
         Assert.Empty(clean.Findings);

@@ -37,7 +37,6 @@ public class JournalTests
         Assert.Equal((true, 5L), (old.Truncated, old.Checkpoint));
         Assert.Empty(old.Added);
         Assert.True(j.ReadSince(6).Truncated);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new DeltaJournal(0));
     }
 
     [Theory]

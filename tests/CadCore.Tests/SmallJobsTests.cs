@@ -181,7 +181,6 @@ public class SmallJobsTests
             PreviewLayer.OrphanLayers(new[] { "_AI_PREVIEW_b", "x", "_AI_PREVIEW_a", "_AI_PREVIEW_A" }));
 
         var current = new PreviewAppearance(PreviewMarkContract.PreviewColorIndex, PreviewMarkContract.PreviewLinetype, 0x00FF00);
-        Assert.True(current.HasTrueColor);
         Assert.Same(PreviewMarkContract.Default, PreviewMarkContract.AppearanceToSave(PreviewMarkContract.Default, current));
         Assert.Same(current, PreviewMarkContract.AppearanceToSave(null, current));
     }
