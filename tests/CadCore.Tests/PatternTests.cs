@@ -47,7 +47,8 @@ public class PatternTests
         var bigger = Symbol("e", 0, 0).Select(e => e.Type == CadEntityType.Circle ? K.Circle(e.Handle, 0, 0, 1.5) : e);
         Assert.NotEqual(a.Fp, Fingerprint.Compute(bigger).Fp);
         Assert.Equal(("", 0.0, 0.0), Fingerprint.Compute(Array.Empty<CadEntity>()));
-        Assert.Equal((3.0, 1.0), (Fingerprint.Compute(new[] { K.Line("x", 0, 0, 3, 1) }).W, Fingerprint.Compute(new[] { K.Line("x", 0, 0, 3, 1) }).H));
+        var (_, w, h) = Fingerprint.Compute(new[] { K.Line("x", 0, 0, 3, 1.00049) });
+        Assert.Equal((3.0, 1.0), (w, h));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ namespace CadCore.Tests;
 public class RoomFinderTests
 {
     private static readonly CadEntity Outline = K.Poly("O", true, "DUVAR", 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+    private static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private static readonly CadEntity[] SplitWall = { K.Line("W1", 5000, 0, 5000, 2000, "DUVAR"), K.Line("W2", 5000, 2900, 5000, 5000, "DUVAR") };
 
     [Fact]
@@ -28,8 +29,7 @@ public class RoomFinderTests
         var open = RoomFinder.FindEx(drawing, new SpaceOptions());
         Assert.Equal((1, 1, 0), (open.Spaces.Count, open.MultiLabelFaces, open.BridgesAdded));
         Assert.Equal(new[] { "SALON + MUTFAK" }, open.MergedLabels);
-        Assert.Contains("1 yüz birden çok mahal adı taşıyor (SALON + MUTFAK)", JsonSerializer.Serialize(RoomFinder.ToDto(open),
-            new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        Assert.Contains("1 yüz birden çok mahal adı taşıyor (SALON + MUTFAK)", JsonSerializer.Serialize(RoomFinder.ToDto(open), Plain));
         Assert.Single(RoomFinder.FindEx(drawing, new SpaceOptions(MaxBridgeGap: 800)).Spaces);
 
         var closed = RoomFinder.FindEx(drawing, new SpaceOptions(MaxBridgeGap: 1000));
@@ -61,7 +61,7 @@ public class RoomFinderTests
         Assert.Equal((1, 1), (r.Spaces.Count, r.LabelsOutside));
         Assert.Equal(new[] { "BOLME" }, r.MissingBoundaryLayers);
         Assert.Contains("1 ad hiçbir yüzün içinde değil — bu adların yanındaki sınır-dışı katmanlar: BOLME",
-            JsonSerializer.Serialize(RoomFinder.ToDto(r), new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            JsonSerializer.Serialize(RoomFinder.ToDto(r), Plain));
         var named = RoomFinder.FindEx(drawing, new SpaceOptions(NameLayers: ["YOK"]));
         Assert.All(named.Spaces, s => Assert.Null(s.Name));
         Assert.Empty(RoomFinder.Find(new[] { K.Text("A", "SALON", 0, 0) }));
