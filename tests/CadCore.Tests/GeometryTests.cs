@@ -7,6 +7,9 @@ public class GeometryTests
 {
     private static void Near(double expected, double actual) => Assert.Equal(expected, actual, 9);
 
+    private static void Box(Envelope e, double minX, double maxX, double minY, double maxY)
+    { Near(minX, e.MinX); Near(maxX, e.MaxX); Near(minY, e.MinY); Near(maxY, e.MaxY); }
+
     [Fact]
     public void BlockTransform_PlacesTheBaseAtTheInsertPoint()
     {
@@ -16,17 +19,15 @@ public class GeometryTests
         var p = BlockTransform.PlacePoint(1, 0, 10, 10, 2, 3, Math.PI / 2);
         Near(10, p[0]); Near(12, p[1]);
         var box = BlockTransform.Place(new Envelope(0, 2, 0, 1), 0, 0, 10, 0, 1, 1, Math.PI / 2);
-        Near(9, box.MinX); Near(10, box.MaxX); Near(0, box.MinY); Near(2, box.MaxY);
+        Box(box, 9, 10, 0, 2);
         Assert.Equal(new Envelope(5, 5, 6, 6), BlockTransform.Place(new Envelope(), 0, 0, 5, 6, 1, 1, 0));
         var w = BlockInsertGeometry.WorldBbox(new Envelope(0, 2, 0, 1), 0, 0, 10, 0, Math.PI / 2, 2);
-        Near(8, w.MinX); Near(10, w.MaxX); Near(0, w.MinY); Near(4, w.MaxY);
+        Box(w, 8, 10, 0, 4);
     }
 
     [Fact]
     public void BulgeMath_ArcsWidenThePolylineBox()
     {
-        void Box(Envelope e, double minX, double maxX, double minY, double maxY)
-        { Near(minX, e.MinX); Near(maxX, e.MaxX); Near(minY, e.MinY); Near(maxY, e.MaxY); }
         var chord = K.Pts(0, 0, 2, 0);
         Box(BulgeMath.PolylineEnvelope(chord, new[] { 1.0 }, false), 0, 2, -1, 0);
         Box(BulgeMath.PolylineEnvelope(chord, new[] { -1.0 }, false), 0, 2, 0, 1);
