@@ -84,9 +84,9 @@ public static class Clusterer
         // A diagonal over 5000 counts as structural regardless of shape, e.g. a 4000 by 3000 box
         // gives 5000 exactly and is not.
         if (len > 5000) return true;
-        // The minD check avoids dividing by a near-zero side; a 1200 by 100 box has ratio 12 and
-        // qualifies.
-        if (minD > 0.1 && maxD / minD > 10 && maxD > 1000) return true;
+        // A near-zero side (an axis-aligned line) counts as elongated without dividing; a 1200 by
+        // 100 box has ratio 12 and qualifies.
+        if ((minD <= 0.1 || maxD / minD > 10) && maxD > 1000) return true;
         return false;
     }
 

@@ -126,10 +126,11 @@ public static partial class HygieneAudit
         foreach (var l in nameCandidates)
         {
             var n = NormalizeLayerName(l.Name);
-            // Only trailing digits are stripped. For example, "kalin duvar1" becomes "kalin
-            // duvar", which links it to that base name if it exists. A name made only of digits
+            // Trailing digits are stripped, then the space a separator left before them. For
+            // example, "kalin duvar1" and "kolon 2" become "kalin duvar" and "kolon", which links
+            // each to that base name if it exists. A name made only of digits
             // strips to empty and is skipped.
-            var stripped = n.TrimEnd("0123456789".ToCharArray());
+            var stripped = n.TrimEnd("0123456789".ToCharArray()).TrimEnd();
             if (stripped.Length == 0 || stripped == n) continue;
             // The same name can show up twice in the duplicate list: once in an exact-normalized
             // group and once as a digit-suffix pair.

@@ -259,8 +259,8 @@ public static class SnapPointCalc
         double ux2 = vx2 / len2, uy2 = vy2 / len2;
         if (SnapMath.AreVectorsParallel(ux1, uy1, ux2, uy2))
             return new double[] { mainEnd.X, mainEnd.Y };
-        // The result is the main line's end moved by the main line's length along the reference
-        // direction: a main line of length 10 and a reference along +X give the end plus (10, 0).
-        return new double[] { mainEnd.X + ux2 * len1, mainEnd.Y + uy2 * len1 };
+        // The result is the main line's start moved by the main line's length along the reference
+        // direction: a main line of length 10 and a reference along +X give the start plus (10, 0).
+        return new double[] { mainStart.X + ux2 * len1, mainStart.Y + uy2 * len1 };
     }
 }

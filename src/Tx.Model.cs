@@ -125,11 +125,11 @@ public sealed class Journal
     {
         if (entry.Committed) return;
         // Every revert or created collection must be listed here; an entry holding only data in an
-        // unlisted field (BlockDefRevert, AffectedBbox, InverseTransform) is treated as empty and
+        // unlisted field (AffectedBbox, InverseTransform) is treated as empty and
         // removed.
         if (entry.CreatedHandles.Count > 0 || entry.ClonedHandles.Count > 0 || entry.RevertState.Count > 0 ||
             entry.VertexRevert.Count > 0 || entry.DynamicPropRevert.Count > 0 ||
-            entry.AttributeRevert.Count > 0 || entry.PlannedActions.Count > 0 || entry.CreatedLayers.Count > 0) return;
+            entry.AttributeRevert.Count > 0 || entry.PlannedActions.Count > 0 || entry.CreatedLayers.Count > 0 || entry.BlockDefRevert.Count > 0) return;
         _entries.Remove(entry);
     }
 

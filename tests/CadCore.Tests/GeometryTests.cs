@@ -126,7 +126,7 @@ public class GeometryTests
         Assert.Equal(new[] { 5.0, 0.0 }, SnapPointCalc.Calculate(line, "intersection", diag));
         Assert.Null(SnapPointCalc.Calculate(K.Line("S", 0, 0, 4, 0), "intersection", diag));
         Assert.Equal(new[] { 5.0, 0.0 }, SnapPointCalc.Calculate(K.Line("S", 0, 0, 4, 0), "intersection", diag, extend: true));
-        Assert.Equal(new[] { 10.0, 10.0 }, SnapPointCalc.Calculate(line, "parallel", K.Line("R", 0, 0, 0, 3)));
+        Assert.Equal(new[] { 0.0, 10.0 }, SnapPointCalc.Calculate(line, "parallel", K.Line("R", 0, 0, 0, 3)));
         Assert.Null(SnapPointCalc.Calculate(line, "bogus"));
 
         Assert.True(SnapMath.IsAngleInArcRange(0.2, 5.5, 0.5));

@@ -88,6 +88,14 @@ public class HygieneAuditTests
     }
 
     [Fact]
+    public void L2_PairsADigitSuffixAfterASeparator()
+    {
+        var t = new DrawingTables([K.Layer("Kolon"), K.Layer("Kolon_2"), K.Layer("Perde 3"), K.Layer("PERDE")], [], ["Continuous"], "mm");
+        var r = HygieneAudit.Run([], t, null, new HygieneOptions(["L2"]));
+        Assert.Equal(new[] { "Kolon_2 → Kolon", "Perde 3 → PERDE" }, Finding(r, "L2").Evidence);
+    }
+
+    [Fact]
     public void CategoriesEvidenceCapAndDto()
     {
         var r = Audit(new HygieneOptions(["b", "G4"], 1));

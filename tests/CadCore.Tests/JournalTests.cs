@@ -97,4 +97,15 @@ public class JournalTests
         j.DiscardIfEmpty(j.Entries[0]);
         Assert.Single(j.Entries);
     }
+
+    [Fact]
+    public void DiscardIfEmpty_KeepsAnEntryHoldingOnlyOldBlockDefinitions()
+    {
+        var j = new Journal();
+        var e = j.Begin("restore_revision");
+        e.BlockDefRevert["KAPI"] = "eski";
+        j.DiscardIfEmpty(e);
+        Assert.Single(j.Entries);
+        Assert.True(j.Undo().Ok);
+    }
 }

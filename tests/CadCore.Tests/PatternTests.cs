@@ -57,10 +57,10 @@ public class PatternTests
         var r = Clusterer.Cluster(new[]
         {
             K.Line("A", 0, 0, 10, 0), K.Line("B", 10.05, 0, 10.05, 10), K.Line("C", 50, 50, 60, 50),
-            K.Line("WALL", 0, -100, 6000, -100), K.Poly("STRIP", false, "0", 0, -300, 1200, -300, 1200, -200), K.Text("T", "x", 0, 0),
+            K.Line("WALL", 0, -100, 6000, -100), K.Line("AXIS", 0, -150, 2000, -150), K.Poly("STRIP", false, "0", 0, -300, 1200, -300, 1200, -200), K.Text("T", "x", 0, 0),
         });
         Assert.Equal(new[] { new[] { "A", "B" }, new[] { "C" } }, r.Clusters.Select(c => c.Handles).OrderBy(h => h.Length).Reverse());
-        Assert.Equal(new[] { "WALL", "STRIP" }, r.Structural.Select(e => e.Handle));
+        Assert.Equal(new[] { "WALL", "AXIS", "STRIP" }, r.Structural.Select(e => e.Handle));
         Assert.Equal(new Envelope(0, 10.05, 0, 10), r.Clusters.Single(c => c.Handles.Length == 2).Bbox);
     }
 
