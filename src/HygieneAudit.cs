@@ -128,8 +128,8 @@ public static partial class HygieneAudit
             var n = NormalizeLayerName(l.Name);
             // Trailing digits are stripped, then the space a separator left before them. For
             // example, "kalin duvar1" and "kolon 2" become "kalin duvar" and "kolon", which links
-            // each to that base name if it exists. A name made only of digits
-            // strips to empty and is skipped.
+            // each to that base name if it exists. A name made only of digits strips to empty and
+            // is skipped.
             var stripped = n.TrimEnd("0123456789".ToCharArray()).TrimEnd();
             if (stripped.Length == 0 || stripped == n) continue;
             // The same name can show up twice in the duplicate list: once in an exact-normalized

@@ -50,10 +50,9 @@ var ruleset = new Ruleset("plan-1", "Plan kuralları", [
 var report = CheckPass.Run(drawing, ruleset, lint);
 Console.WriteLine(JsonSerializer.Serialize(CheckPass.ToDto(report), new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
 
+static LayerInfo Layer(string name, short color) => new(name, color, "Continuous", false, false, false, false);
 var tables = new DrawingTables(
-    [new LayerInfo("0", 7, "Continuous", false, false, false, false), new LayerInfo("DUVAR", 1, "Continuous", false, false, false, false),
-     new LayerInfo("ETIKET", 2, "Continuous", false, false, false, false), new LayerInfo("KAPI", 3, "Continuous", false, false, false, false),
-     new LayerInfo("MOBILYA", 4, "Continuous", false, false, false, false), new LayerInfo("Layer1", 7, "Continuous", false, false, false, false)],
+    [Layer("0", 7), Layer("DUVAR", 1), Layer("ETIKET", 2), Layer("KAPI", 3), Layer("MOBILYA", 4), Layer("Layer1", 7)],
     [new BlockDefInfo("KAPI", false, 3, 0, "", 900, 100)], ["Continuous", "DASHED"], "mm");
 var hygiene = HygieneAudit.Run(drawing, tables, PatternGroupBuilder.Build(drawing));
 Console.WriteLine("Hijyen bulguları: " + string.Join(", ", hygiene.Findings.Select(f => $"{f.Code} ({string.Join("; ", f.Evidence)})")));
