@@ -6,11 +6,11 @@ namespace CadCore;
 /// frozen viewport, an empty modelspace — grabs as a uniform sheet. Measured:
 /// 1600x1131 paper render = 1,809,600 samples, 1,806,954 on one colour (the
 /// white paper); the two stragglers were anti-aliased text. Content renders
-/// spread across hundreds of colours, so max/total beats 0.9999 in practice.
+/// spread across hundreds of colours, so max/total beats 0.998 in practice.
 /// </summary>
 public static class BlankImageCheck
 {
-    public const double DefaultDominance = 0.9999;
+    public const double DefaultDominance = 0.998;
     public const int DefaultTolerance = 4;
 
     /// <summary>
@@ -47,8 +47,8 @@ public static class BlankImageCheck
             if (Math.Abs(r - br) <= tolerance && Math.Abs(g - bg) <= tolerance && Math.Abs(b - bb) <= tolerance)
                 near++;
         }
-        // Using the published measurement, 0.9999 × 1,809,600 = 1,809,419.04 samples must be near
-        // the dominant colour for the image to count as blank.
+        // Using the published measurement, 0.998 × 1,809,600 = 1,805,980.8 samples must be near
+        // the dominant colour for the image to count as blank; the measured 1,806,954 clear it.
         return near >= dominance * rgbSamples.Count;
     }
 }

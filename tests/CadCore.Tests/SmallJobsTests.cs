@@ -62,6 +62,9 @@ public class SmallJobsTests
         Assert.True(BlankImageCheck.IsUniform(white));
         var content = white.Select((c, i) => i % 100 == 0 ? 0x000000 : c).ToList();
         Assert.False(BlankImageCheck.IsUniform(content));
+        // A blank paper render as measured: about 99.85% on the paper colour, the rest dark text.
+        var paper = white.Select((c, i) => i % 2000 < 3 ? 0x000000 : c).ToList();
+        Assert.True(BlankImageCheck.IsUniform(paper));
         Assert.True(BlankImageCheck.IsUniform(Array.Empty<int>()));
     }
 
