@@ -365,9 +365,12 @@ public static class DrawLint
             case CadEntityType.Circle:
             case CadEntityType.Arc:
                 if (e.Radius is not { } rr) return null;
-                // Circle and Arc share the "CIR" prefix and the key ignores arc angles, so an arc
-                // and a circle with the same centre and radius group together.
-                return $"CIR|{Key(e.Center)}|{KeyNum(rr)}";
+                // The snapshot holds no arc angles, so an arc keys under its own "ARC" prefix with
+                // its bbox size, which changes with the span: an arc never groups with a circle, nor
+                // with an arc of other angles, unless both cover the full circle's bbox.
+                return e.Type == CadEntityType.Arc
+                    ? $"ARC|{Key(e.Center)}|{KeyNum(rr)}|{KeyNum(e.Bbox.Width)},{KeyNum(e.Bbox.Height)}"
+                    : $"CIR|{Key(e.Center)}|{KeyNum(rr)}";
             case CadEntityType.Line:
             case CadEntityType.Polyline:
             {

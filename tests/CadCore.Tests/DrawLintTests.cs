@@ -47,6 +47,18 @@ public class DrawLintTests
     }
 
     [Fact]
+    public void DuplicateEntity_KeepsArcsApartFromCirclesAndArcsOfOtherSpans()
+    {
+        static CadEntity Arc(string h, double x0, double y0, double x1, double y1) =>
+            new(h, CadEntityType.Arc, "0", new NetTopologySuite.Geometries.Envelope(x0, x1, y0, y1), Radius: 10);
+        // A 330° arc fills its circle's bbox; a quarter arc about (0,0) and a half arc about (5,0)
+        // share a bbox centre.
+        Assert.Empty(Rules(new[] { Arc("A", -10, -10, 10, 10), K.Circle("C", 0, 0, 10) }));
+        Assert.Empty(Rules(new[] { Arc("A", 0, 0, 10, 10), Arc("B", -5, 0, 15, 10) }));
+        Assert.Equal(new[] { LintRule.DuplicateEntity }, Rules(new[] { Arc("A", 0, 0, 10, 10), Arc("B", 0, 0, 10, 10) }));
+    }
+
+    [Fact]
     public void CleanSubjectAndOnlyRestriction()
     {
         var clean = DrawLint.Check(new[] { K.Line("A", 0, 0, 10, 0), K.Line("B", 10, 0, 10, 10) }, new[] { K.Line("W", 20, 0, 20, 10) });
