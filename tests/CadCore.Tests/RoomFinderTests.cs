@@ -36,6 +36,12 @@ public class RoomFinderTests
         Assert.Equal(1, closed.BridgesAdded);
         Assert.Equal(new[] { "MUTFAK", "SALON" }, closed.Spaces.Select(s => s.Name).OrderBy(n => n));
         Assert.All(closed.Spaces, s => Assert.Equal(25_000_000, s.Area, 6));
+
+        // Gaps at a cross of walls: the two bridges cross, and the union nodes them into four rooms.
+        var cross = new[] { Outline, K.Line("H1", 0, 2500, 4500, 2500, "DUVAR"), K.Line("H2", 5500, 2500, 10000, 2500, "DUVAR"), SplitWall[0], K.Line("V2", 5000, 3000, 5000, 5000, "DUVAR") };
+        var four = RoomFinder.FindEx(cross, new SpaceOptions(MaxBridgeGap: 1000));
+        Assert.Equal((2, 4), (four.BridgesAdded, four.Spaces.Count));
+        Assert.All(four.Spaces, s => Assert.Equal(12_500_000, s.Area, 6));
     }
 
     [Fact]
