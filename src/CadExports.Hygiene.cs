@@ -28,4 +28,4 @@ public sealed record HygieneReportDto(
 /// </summary>
 public sealed record HygieneOptions(
     string[]? Categories = null,
-    int EvidenceCap = 20);
+    int EvidenceCap = IndexConfig.HygieneEvidenceCap);

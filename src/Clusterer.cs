@@ -40,9 +40,9 @@ public static class Clusterer
         for (int i = 0; i < n; i++)
         {
             var env = new Envelope(clustered[i].Bbox);
-            // The query envelope uses the same 0.1 margin as Connected, so the index returns every
-            // candidate that test could accept.
-            env.ExpandBy(0.1);
+            // The query envelope uses the same SnapTol margin as Connected, so the index returns
+            // every candidate that test could accept.
+            env.ExpandBy(IndexConfig.SnapTol);
             foreach (int j in tree.Query(env))
             {
                 // Each unordered pair is tested once; pairs where j is not greater than i were
@@ -83,17 +83,17 @@ public static class Clusterer
         double maxD = Math.Max(w, h), minD = Math.Min(w, h);
         // A diagonal over 5000 counts as structural regardless of shape, e.g. a 4000 by 3000 box
         // gives 5000 exactly and is not.
-        if (len > 5000) return true;
+        if (len > IndexConfig.LongMin) return true;
         // A near-zero side (an axis-aligned line) counts as elongated without dividing; a 1200 by
         // 100 box has ratio 12 and qualifies.
-        if ((minD <= 0.1 || maxD / minD > 10) && maxD > 1000) return true;
+        if ((minD <= IndexConfig.SnapTol || maxD / minD > IndexConfig.LongAspectRatio) && maxD > 1000) return true;
         return false;
     }
 
     private static bool Connected(CadEntity a, CadEntity b)
     {
         var env = new Envelope(a.Bbox);
-        env.ExpandBy(0.1);
+        env.ExpandBy(IndexConfig.SnapTol);
         return env.Intersects(b.Bbox);
     }
 }

@@ -5,9 +5,9 @@ namespace CadCore;
 /// <c>Only</c> default to null.
 /// </summary>
 public sealed record DrawLintOptions(
-    double SnapTol = 0.1,
-    double Eps = 1e-6,
+    double SnapTol = IndexConfig.SnapTol,
+    double Eps = IndexConfig.LintEps,
     double? GridStep = null,
-    double GridTol = 1e-6,
+    double GridTol = IndexConfig.GridSnapTol,
     bool CheckCollisions = true,
     LintRule[]? Only = null);

@@ -20,7 +20,7 @@ public static partial class HygieneAudit
     public static HygieneReport Run(IReadOnlyList<CadEntity> entities, DrawingTables tables, IndexModel? index = null, HygieneOptions? opts = null)
     {
         // The default keeps every category and caps evidence at 20 entries per finding.
-        opts ??= new HygieneOptions(null, 20);
+        opts ??= new HygieneOptions(null, IndexConfig.HygieneEvidenceCap);
         // Preview-layer entities and layers are dropped first, so every later count and extent
         // covers real drawing content only.
         var live = entities.Where(e => !PreviewLayer.IsPreview(e.Layer)).ToList();
@@ -201,8 +201,8 @@ public static partial class HygieneAudit
         bool messyNames = soFar.Any(f => f.Code is "L1" or "L2" or "L8");
         // Both conditions are needed: a large layer set alone is not reported. The limit is more
         // than 50, so exactly 50 does not fire.
-        if (layers.Count > 50 && messyNames)
-            Add("L7", "info", "manual", $"Katman sayısı yüksek ({layers.Count} > {50}) ve adlandırma " +
+        if (layers.Count > IndexConfig.HygieneLayerCountMax && messyNames)
+            Add("L7", "info", "manual", $"Katman sayısı yüksek ({layers.Count} > {IndexConfig.HygieneLayerCountMax}) ve adlandırma " +
                 $"tutarsız (L1/L2). L1/L2 düzeltmeleri seti sadeleştirir; ayrıca bir adlandırma standardı öner.",
                 new List<string> { $"{layers.Count} katman" });
     }
@@ -211,19 +211,19 @@ public static partial class HygieneAudit
     private static void CheckPropertyOverrides(IReadOnlyList<CadEntity> live, Action<string, string, string, string, List<string>> Add)
     {
         // Colour index 256 is ByLayer; any other value counts. A null colour means no override.
-        var colors = live.Where(e => e.ColorIndex is { } c && c != 256).Select(e => e.Handle).ToList();
+        var colors = live.Where(e => e.ColorIndex is { } c && c != AciColor.ByLayer).Select(e => e.Handle).ToList();
         // Overrides are reported only from 5 entities up, so a few deliberate ones stay quiet. The
         // same threshold applies to linetype and lineweight.
-        if (colors.Count >= 5)
+        if (colors.Count >= IndexConfig.HygienePropertyOverrideMin)
             Add("P1", "warning", "auto", $"{colors.Count} nesnede ByLayer olmayan RENK atanmış — katman rengi işlemez, " +
                 $"görsel standart bozulur. ByLayer'a çekmeyi öner.", colors);
         // An empty or null linetype counts as no override. ByBlock does count as one, because only
         // "ByLayer" is exempt.
         var lt = live.Where(e => e.Linetype is { Length: > 0 } s && !s.Equals("ByLayer", StringComparison.OrdinalIgnoreCase)).Select(e => e.Handle).ToList();
-        if (lt.Count >= 5)
+        if (lt.Count >= IndexConfig.HygienePropertyOverrideMin)
             Add("P2", "warning", "auto", $"{lt.Count} nesnede ByLayer olmayan ÇİZGİ TİPİ atanmış. ByLayer'a çekmeyi öner.", lt);
         var lw = live.Where(e => e.LineWeight is { } w && w != -1 && w != -3).Select(e => e.Handle).ToList(); // -1=ByLayer, -3=Varsayılan
-        if (lw.Count >= 5)
+        if (lw.Count >= IndexConfig.HygienePropertyOverrideMin)
             Add("P3", "info", "auto", $"{lw.Count} nesnede ByLayer olmayan ÇİZGİ KALINLIĞI atanmış. ByLayer'a çekmeyi öner.", lw);
     }
 
@@ -239,7 +239,7 @@ public static partial class HygieneAudit
             // clusters, and its sample cluster has at least 2 handles, which keeps out
             // single-entity repeats.
             var unlabeled = index.PatternGroups
-                .Where(pg => !pg.Fingerprint.StartsWith("block:", StringComparison.Ordinal) && pg.ClusterIds.Length >= 4 && HasHandle(pg)).ToList();
+                .Where(pg => !pg.Fingerprint.StartsWith("block:", StringComparison.Ordinal) && pg.ClusterIds.Length >= IndexConfig.HygieneExplodedPatternMin && HasHandle(pg)).ToList();
             if (unlabeled.Count > 0)
                 Add("B1", "warning", "auto", $"{unlabeled.Count} tekrar eden PATLATILMIŞ sembol deseni (blok değil, dağınık geometri). " +
                     $"Blok tanımına çevirip örnekleri değiştirmeyi öner. Annotation sembolü olabilir — baskın katmana bakarak ayır (get_pattern_groups).",
@@ -303,7 +303,7 @@ public static partial class HygieneAudit
     private static void CheckGeometry(IReadOnlyList<CadEntity> live, IndexModel? index, Action<string, string, string, string, List<string>> Add)
     {
         // Dejenere + kendini kesen = DrawLint (tek geçiş, topoloji): çift kod yazılmadı.
-        var lint = DrawLint.Check(live, null, new DrawLintOptions(0.1, 1e-6, null, 1e-6, false,
+        var lint = DrawLint.Check(live, null, new DrawLintOptions(IndexConfig.SnapTol, IndexConfig.LintEps, null, IndexConfig.GridSnapTol, false,
             new[] { LintRule.DuplicateEntity, LintRule.DegenerateGeometry, LintRule.SelfIntersection }));
 
         var dupGroups = new List<string>();
@@ -331,7 +331,7 @@ public static partial class HygieneAudit
         // Overlap needs at least two items. Exact duplicates from DrawLint and symbol overlaps are
         // merged into a single G1 list.
         if (items.Count > 1)
-            foreach (var g in OverlapAudit.Find(items, 0.15, 1.0))
+            foreach (var g in OverlapAudit.Find(items, IndexConfig.OverlapEpsilonFraction, IndexConfig.OverlapAbsoluteEps))
                 dupGroups.Add(g.Key.Substring(2) + ": " + string.Join("+", g.Handles));
 
         if (dupGroups.Count > 0)
@@ -360,8 +360,8 @@ public static partial class HygieneAudit
         // Heights are rounded before Distinct, so near-equal heights count as one. Zero, negative
         // and missing heights are ignored. More than 6 distinct values raises T2.
         var heights = texts.Where(t => t.TextHeight is > 0).Select(t => Geo.Round(t.TextHeight!.Value)).Distinct().OrderBy(h => h).ToList();
-        if (heights.Count > 6)
-            Add("T2", "info", "manual", $"Metin yüksekliği çeşitliliği yüksek ({heights.Count} farklı değer > {6}) — yazı standardı dağınık görünüyor. Yalnız bildir.",
+        if (heights.Count > IndexConfig.HygieneTextHeightVarietyMax)
+            Add("T2", "info", "manual", $"Metin yüksekliği çeşitliliği yüksek ({heights.Count} farklı değer > {IndexConfig.HygieneTextHeightVarietyMax}) — yazı standardı dağınık görünüyor. Yalnız bildir.",
                 heights.Select(h => h.ToString(CultureInfo.InvariantCulture)).ToList());
     }
 
@@ -377,7 +377,7 @@ public static partial class HygieneAudit
         // Only a missing or unitless unit setting combined with a diagonal over 100000 is
         // reported. For example, extents of 80000 × 70000 give a diagonal of about 106301.
         if ((string.IsNullOrWhiteSpace(units) || units.Equals("unitless", StringComparison.OrdinalIgnoreCase) || units.Equals("none", StringComparison.OrdinalIgnoreCase))
-            && diag > 100000)
+            && diag > IndexConfig.HygieneUnitlessExtentMax)
             Add("U1", "info", "manual", $"Çizim birimi TANIMSIZ ve extents çok büyük (~{Geo.Round(diag)} birim köşegen) — " +
                 $"birim kurulumu şüpheli (INSUNITS). Kullanıcıya sor; otomatik ölçekleme YAPMA.", new List<string> { $"diag≈{Geo.Round(diag)}" });
 
@@ -385,7 +385,7 @@ public static partial class HygieneAudit
         double off = Math.Sqrt(cx * cx + cy * cy);
         // This is the distance from the origin to the centre of the extents. For example, a centre
         // at (800000, 700000) gives about 1063015, which is over 1e6.
-        if (off > 1e6)
+        if (off > IndexConfig.HygieneOriginDistanceMax)
             Add("U2", "info", "manual", $"Çizim içeriği origin'den çok uzak (merkez ~{Geo.Round(off)} birim) — hassasiyet " +
                 $"kaybı riski. Taşıma riskli bir operasyondur; yalnız bildir.",
                 new List<string> { $"merkez≈({Geo.Round(cx)}, {Geo.Round(cy)})" });

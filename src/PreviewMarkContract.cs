@@ -20,7 +20,7 @@ public static class PreviewMarkContract
     /// <summary>
     /// Index 256 with "ByLayer" leaves colour and linetype to the layer.
     /// </summary>
-    public static PreviewAppearance Default { get; } = new(256, "ByLayer");
+    public static PreviewAppearance Default { get; } = new(AciColor.ByLayer, "ByLayer");
 
     /// <summary>
     /// Önceden kaydedilmiş bir görünüm varsa o korunur; yoksa mevcut görünüm kaydedilir.

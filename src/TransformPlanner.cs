@@ -34,7 +34,7 @@ public static class TransformPlanner
             return Fail("transform.scale: factor sayısal ve sonlu olmalı.");
         // A factor this close to zero collapses the selection to a point; rejecting it early gives
         // a clearer message than the inverse step would.
-        if (opt.Scale is { } sc0 && Math.Abs(sc0.Factor) < 1e-9)
+        if (opt.Scale is { } sc0 && Math.Abs(sc0.Factor) < IndexConfig.EditMinScaleFactor)
             return Fail($"transform.scale.factor sıfıra çok yakın ({sc0.Factor}); dönüşüm tersinemez " +
                         "olurdu (undo geri getiremezdi). Sıfırdan farklı bir ölçek ver.");
 
@@ -88,7 +88,7 @@ public static class TransformPlanner
         if (m.P1 is not { Length: >= 2 } p1 || m.P2 is not { Length: >= 2 } p2) return false;
         if (!IsFinite(p1[0]) || !IsFinite(p1[1]) || !IsFinite(p2[0]) || !IsFinite(p2[1])) return false;
         double len = Math.Sqrt(Math.Pow(p2[0] - p1[0], 2) + Math.Pow(p2[1] - p1[1], 2));
-        return len < 1e-9;
+        return len < IndexConfig.EditMinMirrorAxisLength;
     }
 
     /// <summary>Önce ilk dönüşüm, sonra ikincisi uygulanır.</summary>
