@@ -37,7 +37,7 @@ public static class CadGeo
     /// its bounding box.
     /// </summary>
     public static Geometry? ToObstacle(CadEntity e)
-        => ToGeometry(e) ?? (Geometry?)BboxPolygon(e.Bbox);
+        => ToGeometry(e) ?? BboxPolygon(e.Bbox);
 
     public static Polygon BboxPolygon(Envelope env) => Gf.CreatePolygon(new[]
     {

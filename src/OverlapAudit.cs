@@ -62,9 +62,8 @@ public static class OverlapAudit
             // below; the tree only prunes and the exact distance check decides.
             env.ExpandBy(eps[i]);
             var hits = tree.Query(env);
-            foreach (int rawJ in hits)
+            foreach (var j in hits)
             {
-                var j = (int)rawJ;
                 // A query always returns the item itself, and each pair turns up in both queries;
                 // keeping only j > i tests every pair exactly once.
                 if (j <= i) continue;
@@ -171,9 +170,8 @@ public static class OverlapAudit
             var env = new Envelope(new Coordinate(inst[i].Cx, inst[i].Cy));
             env.ExpandBy(eps[i]);
             var hits = tree.Query(env);
-            foreach (int rawJ in hits)
+            foreach (var j in hits)
             {
-                var j = (int)rawJ;
                 if (j <= i) continue;
                 // Here the key is the fingerprint alone, with no layer, unlike Find.
                 if (!string.Equals(inst[i].Fp, inst[j].Fp, StringComparison.Ordinal)) continue;
