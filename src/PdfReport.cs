@@ -1,4 +1,3 @@
-using MdPage = MigraDocCore.DocumentObjectModel.Unit;
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
@@ -109,21 +108,21 @@ public static class PdfReport
 
         var section = doc.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
-        section.PageSetup.LeftMargin = MdPage.FromCentimeter(2);
-        section.PageSetup.RightMargin = MdPage.FromCentimeter(2);
-        section.PageSetup.TopMargin = MdPage.FromCentimeter(1.8);
-        section.PageSetup.BottomMargin = MdPage.FromCentimeter(1.8);
+        section.PageSetup.LeftMargin = Unit.FromCentimeter(2);
+        section.PageSetup.RightMargin = Unit.FromCentimeter(2);
+        section.PageSetup.TopMargin = Unit.FromCentimeter(1.8);
+        section.PageSetup.BottomMargin = Unit.FromCentimeter(1.8);
 
         var title = section.AddParagraph(model.Title ?? "");
         title.Format.Font.Size = 16;
         title.Format.Font.Bold = true;
-        title.Format.SpaceAfter = MdPage.FromPoint(2);
+        title.Format.SpaceAfter = Unit.FromPoint(2);
 
         // SummaryLine always lists passes; fails and empties appear only when above zero.
         var sub = section.AddParagraph(SummaryLine(model));
         sub.Format.Font.Size = 9;
         sub.Format.Font.Color = Muted;
-        sub.Format.SpaceAfter = MdPage.FromPoint(12);
+        sub.Format.SpaceAfter = Unit.FromPoint(12);
 
         var rows = model.Rows ?? new List<ReportRow>();
         // With no rows the table is skipped entirely, but the "Ayrıntı" heading below is still
@@ -133,15 +132,15 @@ public static class PdfReport
             var table = section.AddTable();
             table.Borders.Color = BorderC;
             table.Borders.Width = 0.4;
-            table.LeftPadding = MdPage.FromPoint(4);
-            table.RightPadding = MdPage.FromPoint(4);
-            table.TopPadding = MdPage.FromPoint(2.5);
-            table.BottomPadding = MdPage.FromPoint(2.5);
+            table.LeftPadding = Unit.FromPoint(4);
+            table.RightPadding = Unit.FromPoint(4);
+            table.TopPadding = Unit.FromPoint(2.5);
+            table.BottomPadding = Unit.FromPoint(2.5);
 
             // The three widths sum to 17 cm, the A4 width of 21 cm minus the two 2 cm margins.
-            table.AddColumn(MdPage.FromCentimeter(8.5));   // Kural
-            table.AddColumn(MdPage.FromCentimeter(2.5));   // Sonuç
-            table.AddColumn(MdPage.FromCentimeter(6));     // Değer
+            table.AddColumn(Unit.FromCentimeter(8.5));   // Kural
+            table.AddColumn(Unit.FromCentimeter(2.5));   // Sonuç
+            table.AddColumn(Unit.FromCentimeter(6));     // Değer
 
             // Başlık
             var head = table.AddRow();
@@ -167,14 +166,14 @@ public static class PdfReport
         var det = section.AddParagraph("Ayrıntı");
         det.Format.Font.Size = 12;
         det.Format.Font.Bold = true;
-        det.Format.SpaceBefore = MdPage.FromPoint(12);
-        det.Format.SpaceAfter = MdPage.FromPoint(4);
+        det.Format.SpaceBefore = Unit.FromPoint(12);
+        det.Format.SpaceAfter = Unit.FromPoint(4);
 
         // Same rows as the table, now with full messages flattened to one line.
         foreach (var r in rows)
         {
             var p = section.AddParagraph();
-            p.Format.SpaceAfter = MdPage.FromPoint(3);
+            p.Format.SpaceAfter = Unit.FromPoint(3);
             var badge = p.AddFormattedText(StatusWord(r.Status) + "  ", TextFormat.Bold);
             badge.Color = StatusColor(r.Status);
             p.AddFormattedText(r.Label ?? "", TextFormat.Bold);
@@ -242,28 +241,28 @@ public static class PdfReport
         var section = doc.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
         section.PageSetup.Orientation = Orientation.Landscape;
-        section.PageSetup.LeftMargin = MdPage.FromCentimeter(1.5);
-        section.PageSetup.RightMargin = MdPage.FromCentimeter(1.5);
-        section.PageSetup.TopMargin = MdPage.FromCentimeter(1.5);
-        section.PageSetup.BottomMargin = MdPage.FromCentimeter(1.5);
+        section.PageSetup.LeftMargin = Unit.FromCentimeter(1.5);
+        section.PageSetup.RightMargin = Unit.FromCentimeter(1.5);
+        section.PageSetup.TopMargin = Unit.FromCentimeter(1.5);
+        section.PageSetup.BottomMargin = Unit.FromCentimeter(1.5);
 
         var title = section.AddParagraph(model.Title ?? "");
         title.Format.Font.Size = 15;
         title.Format.Font.Bold = true;
-        title.Format.SpaceAfter = MdPage.FromPoint(2);
+        title.Format.SpaceAfter = Unit.FromPoint(2);
 
         if (!string.IsNullOrWhiteSpace(model.Building))
         {
             var building = section.AddParagraph("Yapı/Bina Adı: " + model.Building);
             building.Format.Font.Size = 9;
             building.Format.Font.Bold = true;
-            building.Format.SpaceAfter = MdPage.FromPoint(1);
+            building.Format.SpaceAfter = Unit.FromPoint(1);
         }
 
         var sub = section.AddParagraph(model.DateStr + " · Çizim birimi: " + model.Units);
         sub.Format.Font.Size = 8;
         sub.Format.Font.Color = Muted;
-        sub.Format.SpaceAfter = MdPage.FromPoint(10);
+        sub.Format.SpaceAfter = Unit.FromPoint(10);
 
         // Column order is fixed: the index writes below (0 to 11) depend on it, and priced mode
         // appends columns 10 and 11 at the end.
@@ -280,11 +279,11 @@ public static class PdfReport
         var table = section.AddTable();
         table.Borders.Color = BorderC;
         table.Borders.Width = 0.4;
-        table.LeftPadding = MdPage.FromPoint(3);
-        table.RightPadding = MdPage.FromPoint(3);
-        table.TopPadding = MdPage.FromPoint(2);
-        table.BottomPadding = MdPage.FromPoint(2);
-        foreach (var c in cols) table.AddColumn(MdPage.FromCentimeter(c.Cm));
+        table.LeftPadding = Unit.FromPoint(3);
+        table.RightPadding = Unit.FromPoint(3);
+        table.TopPadding = Unit.FromPoint(2);
+        table.BottomPadding = Unit.FromPoint(2);
+        foreach (var c in cols) table.AddColumn(Unit.FromCentimeter(c.Cm));
 
         var head = table.AddRow();
         head.Shading.Color = HeaderBg;
@@ -372,12 +371,12 @@ public static class PdfReport
         var h = sec.AddParagraph(title);
         h.Format.Font.Size = 11;
         h.Format.Font.Bold = true;
-        h.Format.SpaceBefore = MdPage.FromPoint(10);
-        h.Format.SpaceAfter = MdPage.FromPoint(3);
+        h.Format.SpaceBefore = Unit.FromPoint(10);
+        h.Format.SpaceAfter = Unit.FromPoint(3);
         foreach (var item in items)
         {
             var p = sec.AddParagraph("• " + OneLine(item));
-            p.Format.SpaceAfter = MdPage.FromPoint(2);
+            p.Format.SpaceAfter = Unit.FromPoint(2);
         }
     }
 
