@@ -41,8 +41,8 @@ public static class BlockDefinitionView
         var take = Math.Min(entityCount, DetailCap);
         // Entities past the cap are reported as omitted, so Take plus Omitted always equals
         // entityCount.
-        var covered = entityCount - take;
-        return new Plan(take, covered, covered > 0 ? $"İlk {take} entity listelendi, {covered} tanesi kırpıldı (cap {DetailCap})." : null);
+        var omitted = entityCount - take;
+        return new Plan(take, omitted, omitted > 0 ? $"İlk {take} entity listelendi, {omitted} tanesi kırpıldı (cap {DetailCap})." : null);
     }
 
     /// <summary>

@@ -50,11 +50,11 @@ public static class BlockTransform
         var cos = Math.Cos(rotRad);
         var sin = Math.Sin(rotRad);
         var result = new Envelope();
-        var corners = new[] { (minX: local.MinX, minY: local.MinY), (minX: local.MaxX, minY: local.MinY), (minX: local.MaxX, minY: local.MaxY), (minX: local.MinX, minY: local.MaxY) };
+        var corners = new[] { (x: local.MinX, y: local.MinY), (x: local.MaxX, y: local.MinY), (x: local.MaxX, y: local.MaxY), (x: local.MinX, y: local.MaxY) };
         foreach (var c in corners)
         {
-            var dx = (c.minX - baseX) * sx;
-            var dy = (c.minY - baseY) * sy;
+            var dx = (c.x - baseX) * sx;
+            var dy = (c.y - baseY) * sy;
             result.ExpandToInclude(insX + dx * cos - dy * sin, insY + dx * sin + dy * cos);
         }
         return result;

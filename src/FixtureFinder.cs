@@ -92,14 +92,14 @@ public static class FixtureFinder
         {
             // Only a "block" label source goes through the name lookup; every other source is
             // treated as raw geometry and looked up by fingerprint.
-            var blockName = g.LabelSource == "block";
+            var isBlock = g.LabelSource == "block";
             foreach (var cid in g.ClusterIds)
             {
                 // Cluster ids without a cluster in the model are skipped and consume no sequence
                 // number, so ids stay gap-free.
                 if (!clusters.TryGetValue(cid, out var cl)) continue;
                 // Ids are numbered in group order, then cluster order, starting at fx1.
-                hits.Add(blockName
+                hits.Add(isBlock
                     ? BlockHit($"fx{++seq}", g.Label ?? "unknown", catByName.GetValueOrDefault(g.Label ?? ""), cl, byHandle)
                     : RawHit($"fx{++seq}", catByFp.GetValueOrDefault(g.Fingerprint), cl));
             }

@@ -147,15 +147,15 @@ public static partial class IntentCheck
             return Item(c, false, 0, new[] { 1.0 }, "bağlanacak nesne yok");
         // Union-find with path halving; the pairwise loop is O(n²) distance tests in the number of
         // matched entities.
-        var par = Enumerable.Range(0, objs.Count).ToArray();
-        int F(int i) { while (par[i] != i) { par[i] = par[par[i]]; i = par[i]; } return i; }
-        void U(int a, int b) { int ra = F(a), rb = F(b); if (ra != rb) par[ra] = rb; }
+        var parent = Enumerable.Range(0, objs.Count).ToArray();
+        int Find(int i) { while (parent[i] != i) { parent[i] = parent[parent[i]]; i = parent[i]; } return i; }
+        void Union(int a, int b) { int ra = Find(a), rb = Find(b); if (ra != rb) parent[ra] = rb; }
         for (int i = 0; i < objs.Count; i++)
             for (int j = i + 1; j < objs.Count; j++)
-                if (objs[i].Distance(objs[j]) <= tol + Eps) U(i, j);
+                if (objs[i].Distance(objs[j]) <= tol + Eps) Union(i, j);
         // The number of distinct roots equals the number of disconnected groups; a single entity
         // counts as one connected network.
-        int components = objs.Select((_, i) => F(i)).Distinct().Count();
+        int components = objs.Select((_, i) => Find(i)).Distinct().Count();
         bool ok = components == 1;
         return Item(c, ok, components, new[] { 1.0 },
             ok ? $"{objs.Count} nesne tek bağlı ağ"
@@ -461,7 +461,7 @@ public static partial class IntentCheck
             var bb = lbl.Bbox;
             double lx = (bb.MinX + bb.MaxX) / 2, ly = (bb.MinY + bb.MaxY) / 2;
             double lh = Math.Max(bb.MaxY - bb.MinY, lbl.TextHeight ?? 0);
-            int best = -1; double bestRight = double.MaxValue;
+            int best = -1; double bestWidth = double.MaxValue;
             for (int i = 0; i < cells.Count; i++)
             {
                 var (minX, minY, maxX, maxY) = bounds[i];
@@ -473,7 +473,7 @@ public static partial class IntentCheck
                 double w = maxX - minX;
                 // Among the cells below the label's X, the narrowest wins, so a value column cell
                 // beats a wide merged cell.
-                if (w < bestRight) { bestRight = w; best = i; }
+                if (w < bestWidth) { bestWidth = w; best = i; }
             }
             string? val = best >= 0 ? FirstValueInCell(cellTexts[best], lbl, f.TextContains) : null;
             // Fallback to the label's own cell, for layouts where the value shares the label's
@@ -499,7 +499,7 @@ public static partial class IntentCheck
     }
 
     // Her TEXT/MTEXT'i en iyi örtüştüğü hücreye ata.
-    private static (List<List<CadEntity>> Texts, Dictionary<string, int> LabelCell) AssignTextsToCells(
+    private static (List<List<CadEntity>> Texts, Dictionary<string, int> TextCell) AssignTextsToCells(
         IReadOnlyList<CadEntity> drawing, List<Space> cells)
     {
         var gf = new GeometryFactory();
@@ -507,16 +507,16 @@ public static partial class IntentCheck
         foreach (var s in cells) polys.Add(gf.CreatePolygon(s.Polygon));
         var texts = new List<List<CadEntity>>(cells.Count);
         for (int i = 0; i < cells.Count; i++) texts.Add(new List<CadEntity>());
-        var labelCell = new Dictionary<string, int>(StringComparer.Ordinal);
+        var textCell = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var e in drawing)
         {
             if (e.Type is not (CadEntityType.DBText or CadEntityType.MText)) continue;
             int ci = BestCell(e, polys, gf);
             // A text belongs to at most one cell; with duplicate handles the last assignment wins
             // in the map.
-            if (ci >= 0) { texts[ci].Add(e); labelCell[e.Handle] = ci; }
+            if (ci >= 0) { texts[ci].Add(e); textCell[e.Handle] = ci; }
         }
-        return (texts, labelCell);
+        return (texts, textCell);
     }
 
     // Noktasal metin: içeren hücre; aksi halde bbox'ı ile en büyük kesişim alanına sahip hücre.

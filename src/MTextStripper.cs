@@ -146,10 +146,10 @@ public static class MTextStripper
     {
         // Only the first ';' ends the run, so a nested code's ';' inside the stack cuts it short.
         var end = raw.IndexOf(';', start);
-        var end0 = end < 0 ? raw.Length : end;
+        var bodyEnd = end < 0 ? raw.Length : end;
         // For example, "1^2" and "1#2" both become "1/2". With no ';', the rest of the string is
         // taken as the body.
-        var body = raw.Substring(start, end0 - start).Replace('^', '/').Replace('#', '/');
+        var body = raw.Substring(start, bodyEnd - start).Replace('^', '/').Replace('#', '/');
         // Trimming removes the padding around the stack parts.
         sb.Append(body.Trim());
         return end < 0 ? raw.Length : end + 1;

@@ -180,7 +180,7 @@ public static class RoomFinder
 
     private static List<string> LabelsIn(Polygon poly, IReadOnlyList<CadEntity> drawing, HashSet<string> labelHandles)
     {
-        var names = new List<string>();
+        var handles = new List<string>();
         var e = poly.EnvelopeInternal;
         foreach (var t in drawing)
         {
@@ -189,9 +189,9 @@ public static class RoomFinder
             if (t.InsertPoint is { Length: >= 2 } ip) { lx = ip[0]; ly = ip[1]; }
             if (lx < e.MinX || lx > e.MaxX || ly < e.MinY || ly > e.MaxY) continue;
             if (!poly.Contains(CadGeo.Point(lx, ly))) continue;
-            names.Add(t.Handle);
+            handles.Add(t.Handle);
         }
-        return names;
+        return handles;
     }
 
     // Snap linework coordinates to a power-of-two grid derived from the tolerance (by default

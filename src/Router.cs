@@ -27,10 +27,10 @@ public static class Router
             var merged = GeometryCollection.Empty.Factory.BuildGeometry(obs);
             // Every obstacle is merged and then grown by the clearance, so any grid node inside
             // this shape lies closer than the clearance to some obstacle.
-            Geometry obstacleCone = UnaryUnionOp.Union(merged).Buffer(clearance);
+            Geometry obstacleZone = UnaryUnionOp.Union(merged).Buffer(clearance);
             // Preparing the shape once makes the many point tests in Blocked cheaper than testing
             // the raw buffer each time.
-            blocked = new PreparedGeometryFactory( ).Create(obstacleCone);
+            blocked = new PreparedGeometryFactory( ).Create(obstacleZone);
         }
 
         // Grid extents
