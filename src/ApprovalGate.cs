@@ -5,7 +5,7 @@ namespace CadCore;
 
 /// <summary>
 /// Session-scoped approval tokens for write operations. Mirrors the TS side
-/// (headless-executor.ts) — when AutoCAD lands in Faz B, the Add-in will
+/// (headless-executor.ts) — when AutoCAD lands, the Add-in will
 /// need to validate the same token shape so the user-consent gate is
 /// identical.
 ///

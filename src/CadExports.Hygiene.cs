@@ -1,7 +1,7 @@
 namespace CadCore;
 
 
-// AI-META: HygieneFindingDto — one issue type with its evidence paths.
+// HygieneFindingDto — one issue type with its evidence paths.
 public sealed record HygieneFindingDto(
     string code,
     string severity,
@@ -10,13 +10,13 @@ public sealed record HygieneFindingDto(
     int evidence_total,
     string fixability);
 
-// AI-META: HygieneSummaryDto — count by severity + clean flag.
+// HygieneSummaryDto — count by severity + clean flag.
 public sealed record HygieneSummaryDto(
     int warnings,
     int infos,
     bool clean);
 
-// AI-META: HygieneReportDto — top-level hygiene response.
+// HygieneReportDto — top-level hygiene response.
 public sealed record HygieneReportDto(
     string status,
     HygieneSummaryDto summary,

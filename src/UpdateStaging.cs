@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace CadCore;
 
 /// <summary>
-/// Self-update staging helpers (Spec 1, desktop auto-update) — the pure,
+/// Self-update staging helpers (desktop auto-update) — the pure,
 /// unit-testable seams of the desktop updater: https-only URL validation, the
 /// installer file name, the install-scope flag, and the SHA-256 checksum
 /// helpers. ASCII-only on purpose — this string is embedded into the module
